@@ -239,7 +239,7 @@ namespace CiteSeeker
 					
 					if((Statistics.statisticsCount % Settings.flushInterval) == 0)
 					{
-						Statistics.CalculateSize(this, "DATA\\currentServer.dat");
+						Statistics.CalculateSize(this, "DATA/currentServer.dat");
 					}
 				}
 				else if((document.References == null) || (document.References.Count == 0))
@@ -251,7 +251,7 @@ namespace CiteSeeker
 					// after every flushInterval consecutive pops.
 					if(++skipSerializeCounter % Settings.flushInterval == 0)
 					{
-						IOoperation.Serialize(this, "DATA\\currentServer.dat");
+						IOoperation.Serialize(this, "DATA/currentServer.dat");
 					}
 				}
 			}
@@ -290,7 +290,7 @@ namespace CiteSeeker
 					// search suspended
 				catch(SearchSuspendedException e)
 				{
-					IOoperation.Serialize(this, "DATA\\currentServer.dat");
+					IOoperation.Serialize(this, "DATA/currentServer.dat");
 					throw e;
 				}
 					// skip current server
@@ -327,7 +327,7 @@ namespace CiteSeeker
 				// search suspended
 			catch(SearchSuspendedException e)
 			{
-				IOoperation.Serialize(this, "DATA\\currentServer.dat");
+				IOoperation.Serialize(this, "DATA/currentServer.dat");
 				throw e;
 			}
 				// skip current server
@@ -354,7 +354,7 @@ namespace CiteSeeker
 			{
 				// The log is reopened and closed for every entry, so each line is on disk
 				// immediately.
-				Settings.completedLog = File.AppendText("LOGS\\completed.log");
+				Settings.completedLog = File.AppendText("LOGS/completed.log");
 				Settings.completedLog.Write(name);
 				if(isSkipped)
 				{
@@ -516,7 +516,7 @@ namespace CiteSeeker
 			// mode.
 			lock(Settings.form.richTextBox1)
 			{
-				Settings.form.richTextBox1.AppendText(output + "\n");
+				Settings.form.AppendText(output + "\n");
 			}
 
 			if(Settings.isDebugMode)
@@ -547,7 +547,7 @@ namespace CiteSeeker
 				{
 					// The file is reopened on each call and errors are swallowed, because logging
 					// must never throw into the caller.
-					Settings.errorLog = File.AppendText("LOGS\\errors.log");
+					Settings.errorLog = File.AppendText("LOGS/errors.log");
 					Settings.errorLog.WriteLine(error);
 					Settings.errorLog.Close();
 				}
@@ -751,7 +751,7 @@ namespace CiteSeeker
 					continue;
 				}
 
-				string serverName = uri.Scheme + "://" + uri.Host + '/';
+				string serverName = uri.Scheme + "://" + uri.Authority + '/';
 				startPoints[i] =
 					serverName + (startPoints[i].Length > serverName.Length ?
 					startPoints[i].Substring(serverName.Length) : "");
@@ -802,7 +802,7 @@ namespace CiteSeeker
 		private static string ParseUri(string URL)
 		{
 			System.Uri uri = new System.Uri(URL);
-			string serverName = uri.Scheme + "://" + uri.Host + '/';
+			string serverName = uri.Scheme + "://" + uri.Authority + '/';
 			return serverName +
 				(URL.Length > serverName.Length ? URL.Substring(serverName.Length) : "");
 		}
@@ -890,13 +890,13 @@ namespace CiteSeeker
 			BinaryFormatter binaryFormatter = new BinaryFormatter();
 			Server server = null;
 
-			stream = new FileStream("DATA\\currentServer.dat",
+			stream = new FileStream("DATA/currentServer.dat",
 				FileMode.Open, FileAccess.Read);
 			server = (Server) binaryFormatter.Deserialize(stream);
 			stream.Close();
 				
 				
-			stream = new FileStream("DATA\\pendingServersQueue.dat",
+			stream = new FileStream("DATA/pendingServersQueue.dat",
 				FileMode.Open, FileAccess.Read);
 			Server.pendingServersQueue = (Queue) binaryFormatter.Deserialize(stream);
 			stream.Close();
@@ -907,7 +907,7 @@ namespace CiteSeeker
 				
 			Server.pendingServersTable.Add(server.Name, server);
 				
-			stream = new FileStream("DATA\\completedServersTable.dat",
+			stream = new FileStream("DATA/completedServersTable.dat",
 				FileMode.Open, FileAccess.Read);
 			Server.completedServersTable = (Hashtable) binaryFormatter.Deserialize(stream);
 			stream.Close();

@@ -102,7 +102,7 @@ namespace CiteSeeker
 			string fragmentlessURL = URL;
 
 			DateTime dtStart = DateTime.Now;
-			content = web.ConnectToNet(URL, out oldURL);
+			content = web.ConnectToNet(URL, ref oldURL);
 			web.ReleaseResponse();
 			DateTime dtEnd = DateTime.Now;
 			IOoperation.CountTime(dtStart,dtEnd,"Download time:\t");
@@ -327,7 +327,7 @@ namespace CiteSeeker
 			RemoveFragmentsFromURL(myUri,ref URL);
 			CheckIfPermittedFormat(URL,myUri);
 			//create a server name from the URL
-			string serverName = myUri.Scheme + "://" + myUri.Host + '/';
+			string serverName = myUri.Scheme + "://" + myUri.Authority + '/';
 			CheckWildcardDomains(serverName); //throws InvalidReference
 			//modify URL (trim URL for being longer than serverName!)
 			URL = serverName + (URL.Length>serverName.Length ? URL.Substring(serverName.Length) : "");
@@ -484,7 +484,7 @@ namespace CiteSeeker
 				Statistics.documentsSuccessfullySearched++;
 				try
 				{
-					Settings.successLog = File.AppendText("LOGS" + '\\' + "success.log");
+					Settings.successLog = File.AppendText("LOGS" + '/' + "success.log");
 					Settings.successLog.WriteLine(Statistics.documentsSuccessfullySearched + "\t" + URL + "\t" + beginning + foundStrings);
 					Settings.successLog.Close();
 				}
@@ -560,18 +560,18 @@ namespace CiteSeeker
 		{
 			Process myCommand = new Process();
 			myCommand.StartInfo.FileName = "pkunzip.exe";
-			myCommand.StartInfo.Arguments = "-vt" + ' ' + fileName + ' ' + ">TEMP\\cstemp01.txt";
+			myCommand.StartInfo.Arguments = "-vt" + ' ' + fileName + ' ' + ">TEMP/cstemp01.txt";
 			myCommand.StartInfo.UseShellExecute = false;
 			myCommand.StartInfo.CreateNoWindow = true;
 			myCommand.Start();
 			myCommand.WaitForExit();
-			StreamReader myFile = File.OpenText("TEMP\\cstemp01.txt");
+			StreamReader myFile = File.OpenText("TEMP/cstemp01.txt");
 			string stringArchive = myFile.ReadToEnd();
 			
 			try
 			{
 				myFile.Close();
-				File.Delete("TEMP\\cstemp01.txt");
+				File.Delete("TEMP/cstemp01.txt");
 			}
 			catch {}
 
@@ -590,13 +590,13 @@ namespace CiteSeeker
 		private void UnzipPdf (string archive, string file)
 		{
 			string currentDir = Directory.GetCurrentDirectory();
-			Directory.SetCurrentDirectory("DOWNS\\");
+			Directory.SetCurrentDirectory("DOWNS/");
 			Process myCommand = null;
 			try
 			{
-				archive = archive.Substring("DOWNS\\".Length);
+				archive = archive.Substring("DOWNS/".Length);
 				myCommand = new Process();
-				myCommand.StartInfo.FileName = "..\\pkunzip.exe";
+				myCommand.StartInfo.FileName = "../pkunzip.exe";
 				myCommand.StartInfo.Arguments = "-e -o" + ' ' + archive + ' ' + file;
 				myCommand.StartInfo.UseShellExecute = false;
 				myCommand.StartInfo.CreateNoWindow = true;
@@ -615,18 +615,18 @@ namespace CiteSeeker
 		{
 			Process myCommand = new Process();
 			myCommand.StartInfo.FileName = "pkunzip.exe";
-			myCommand.StartInfo.Arguments = "-c " + archive + ' ' + file + ' ' + '>' + "TEMP\\cstemp01.txt";
+			myCommand.StartInfo.Arguments = "-c " + archive + ' ' + file + ' ' + '>' + "TEMP/cstemp01.txt";
 			myCommand.StartInfo.UseShellExecute = false;
 			myCommand.StartInfo.CreateNoWindow = true;
 			myCommand.Start();
 			myCommand.WaitForExit();
-			StreamReader myFile = File.OpenText("TEMP\\cstemp01.txt");
+			StreamReader myFile = File.OpenText("TEMP/cstemp01.txt");
 			string output = myFile.ReadToEnd();
 			
 			try
 			{
 				myFile.Close();
-				File.Delete("TEMP\\cstemp01.txt");
+				File.Delete("TEMP/cstemp01.txt");
 			}
 			catch {}
 
@@ -649,7 +649,7 @@ namespace CiteSeeker
 		{
 			Settings.form.statusBarPanel1.Text = "Unpacking...";
 			Statistics.archivesChecked++;
-			string archive = "DOWNS\\cstemp01.zip";
+			string archive = "DOWNS/cstemp01.zip";
 			WriteContentToFile(archive);
 			content = null;
 			string[] nameArchive = FindZipFileNames(archive);
@@ -691,7 +691,7 @@ namespace CiteSeeker
 				try
 				{
 					if(nameArchive[i].EndsWith(".pdf"))
-						SearchPdf("DOWNS\\" + MakeShortFileName(nameArchive[i]));
+						SearchPdf("DOWNS/" + MakeShortFileName(nameArchive[i]));
 					else if(nameArchive[i].EndsWith(".ps"))
 						SearchPs(null, output);
 					else
@@ -753,18 +753,18 @@ namespace CiteSeeker
 				tgz = "z";
 			Process myCommand = new Process();
 			myCommand.StartInfo.FileName = "tar-11~1.exe";
-			myCommand.StartInfo.Arguments = "-t" + tgz + " " + "<" + archive + ' ' + ">TEMP\\cstemp01.txt";
+			myCommand.StartInfo.Arguments = "-t" + tgz + " " + "<" + archive + ' ' + ">TEMP/cstemp01.txt";
 			myCommand.StartInfo.UseShellExecute = false;
 			myCommand.StartInfo.CreateNoWindow = true;
 			myCommand.Start();
 			myCommand.WaitForExit();
-			StreamReader myFile = File.OpenText("TEMP\\cstemp01.txt");
+			StreamReader myFile = File.OpenText("TEMP/cstemp01.txt");
 			string stringArchive = myFile.ReadToEnd();
 			
 			try
 			{
 				myFile.Close();
-				File.Delete("TEMP\\cstemp01.txt");
+				File.Delete("TEMP/cstemp01.txt");
 			}
 			catch {}
 
@@ -775,16 +775,16 @@ namespace CiteSeeker
 		private void UntarPdfPs (string archive, string file)
 		{
 			string currentDir = Directory.GetCurrentDirectory();
-			Directory.SetCurrentDirectory("DOWNS\\");
+			Directory.SetCurrentDirectory("DOWNS/");
 			Process myCommand = null;
 			try
 			{
-				archive = archive.Substring("DOWNS\\".Length);
+				archive = archive.Substring("DOWNS/".Length);
 				string tgz = "";
 				if(archive.EndsWith(".tgz"))
 					tgz = "z";
 				myCommand = new Process();
-				myCommand.StartInfo.FileName = "..\\tar-11~1.exe";
+				myCommand.StartInfo.FileName = "../tar-11~1.exe";
 				myCommand.StartInfo.Arguments = "-xp" + tgz + ' ' + file + ' ' + ' ' + '<' + archive;
 				myCommand.StartInfo.UseShellExecute = false;
 				myCommand.StartInfo.CreateNoWindow = true;
@@ -803,9 +803,9 @@ namespace CiteSeeker
 		{
 			Settings.form.statusBarPanel1.Text = "Unpacking...";
 			Statistics.archivesChecked++;
-			string archive = "DOWNS\\cstemp01.tar";
+			string archive = "DOWNS/cstemp01.tar";
 			if(URL.ToLower().EndsWith(".tgz") || URL.ToLower().EndsWith(".taz") || URL.ToLower().EndsWith(".tar.gz"))
-				archive = "DOWNS\\cstemp01.tgz";
+				archive = "DOWNS/cstemp01.tgz";
 			WriteContentToFile(archive);
 			content = null;
 			string[] nameArchive = FindTarFileNames(archive);
@@ -843,13 +843,13 @@ namespace CiteSeeker
 				try
 				{
 					if(nameArchive[i].EndsWith(".pdf"))
-						SearchPdf("DOWNS\\" + nameArchive[i]);
+						SearchPdf("DOWNS/" + nameArchive[i]);
 					else if(nameArchive[i].EndsWith(".ps"))
-						SearchPs("DOWNS\\" + nameArchive[i], null);
+						SearchPs("DOWNS/" + nameArchive[i], null);
 					else
 					{
 						URL = origURL;
-						SearchForReferences("DOWNS\\" + nameArchive[i], null);
+						SearchForReferences("DOWNS/" + nameArchive[i], null);
 					}
 				}
 				catch(OutOfMemoryException oMEx)
@@ -868,7 +868,7 @@ namespace CiteSeeker
 				try
 				{
 					if(slashIndex != -1)
-						Directory.Delete("DOWNS" + '\\' + nameArchive[i].Substring(0,slashIndex),true);
+						Directory.Delete("DOWNS" + '/' + nameArchive[i].Substring(0,slashIndex),true);
 				}
 				catch {}
 			}
@@ -918,7 +918,7 @@ namespace CiteSeeker
 			if(!IsPermittedFormat(fileName) || !IsLocalEntryName(fileName))
 				return;
 			string output = null;
-			string archive = "DOWNS\\cstemp01.gz";
+			string archive = "DOWNS/cstemp01.gz";
 			WriteContentToFile(archive);
 			content = null;
 
@@ -935,7 +935,7 @@ namespace CiteSeeker
 
 			IOoperation.WriteLine("\t" + URL);
 			if(fileName.EndsWith(".pdf"))
-				SearchPdf("DOWNS\\" + fileName);
+				SearchPdf("DOWNS/" + fileName);
 			else if(fileName.EndsWith(".ps"))
 				SearchPs(null, output);
 			else
@@ -1054,7 +1054,7 @@ namespace CiteSeeker
 			string tempFile;
 			if(file == null)
 			{
-				tempFile = "DOWNS\\" + URL.Substring(URL.LastIndexOf('/') + 1);
+				tempFile = "DOWNS/" + URL.Substring(URL.LastIndexOf('/') + 1);
 				WriteContentToFile(tempFile);
 				file = tempFile;
 			}

@@ -11,6 +11,19 @@ namespace CiteSeeker
 	public class MainClass
 	{	
 		/// <summary>
+		/// The main entry point for the application.
+		/// </summary>
+		[STAThread]
+		static void Main()
+		{
+			Settings.form = new MainForm();
+			Settings.InitializePermittedFormats();
+			Settings.InitializeGoogleKeywords();
+			SettingsForm.LoadConfig();
+			Application.Run(Settings.form);
+		}
+
+		/// <summary>
 		/// Gets called when the application is terminating.
 		/// </summary>
         private static void Finalize()
@@ -23,8 +36,8 @@ namespace CiteSeeker
                 // A cleared running flag means the search is being suspended. Only then are the
                 // queue and the completed table saved, and this must happen before they are
                 // cleared below.
-                IOoperation.Serialize(Server.pendingServersQueue, @"DATA\pendingServersQueue.dat");
-                IOoperation.Serialize(Server.completedServersTable, @"DATA\completedServersTable.dat");
+                IOoperation.Serialize(Server.pendingServersQueue, @"DATA/pendingServersQueue.dat");
+                IOoperation.Serialize(Server.completedServersTable, @"DATA/completedServersTable.dat");
             }
 			
 			// clear the memory
@@ -73,7 +86,7 @@ namespace CiteSeeker
 		private static void InitializeKeywords()
 		{
 			int i;
-			string[] paragraphs = IOoperation.GetStrings(@"INPUTS\searchstrings.txt", false);
+			string[] paragraphs = IOoperation.GetStrings(@"INPUTS/searchstrings.txt", false);
 			Settings.keywords = new ArrayList();
 			ArrayList authors = new ArrayList();
 			ArrayList searchStrings = new ArrayList();
@@ -156,10 +169,10 @@ namespace CiteSeeker
 			try
 			{
 				// A missing file is not an error; the search just runs without a domain limit.
-				if (File.Exists(@"INPUTS\staywithindomains.txt"))
+				if (File.Exists(@"INPUTS/staywithindomains.txt"))
 				{
 					Settings.form.statusBarPanel1.Text = "Getting stay-within domains...";
-					Settings.stayWithinDomains = IOoperation.GetStrings(@"INPUTS\staywithindomains.txt", true);
+					Settings.stayWithinDomains = IOoperation.GetStrings(@"INPUTS/staywithindomains.txt", true);
 				}
 			}
 			catch (OutOfMemoryException exc)
@@ -203,10 +216,10 @@ namespace CiteSeeker
 				try
 				{
 					// read the forbidden domains
-					if (File.Exists(@"INPUTS\forbiddendomains.txt"))
+					if (File.Exists(@"INPUTS/forbiddendomains.txt"))
 					{
 						Settings.form.statusBarPanel1.Text = "Getting forbidden domains...";
-						Settings.forbiddenDomains = IOoperation.GetStrings(@"INPUTS\forbiddendomains.txt", true);
+						Settings.forbiddenDomains = IOoperation.GetStrings(@"INPUTS/forbiddendomains.txt", true);
 					}
 				}
 				catch (OutOfMemoryException exc)
@@ -275,7 +288,7 @@ namespace CiteSeeker
 			// open a stream to read the start points from the file
 			try
 			{
-				string[] mainServers = IOoperation.GetStrings(@"INPUTS\startpoints.txt", true);
+				string[] mainServers = IOoperation.GetStrings(@"INPUTS/startpoints.txt", true);
 				// set the servers as start points of the search (main servers)
 				IOoperation.SetStartPoints(mainServers);
 				// invoke Google if it has been enabled
@@ -494,7 +507,7 @@ namespace CiteSeeker
 				IOoperation.CountTime(Statistics.executionStartTime, executionEndTime, "Execution time:\t");
 				IOoperation.CountDocs(null);
 				// write ending statistics
-				Settings.summaryLog = File.AppendText(@"LOGS\summary.log");
+				Settings.summaryLog = File.AppendText(@"LOGS/summary.log");
 				Settings.summaryLog.WriteLine("The search has been " + (Settings.isRunning ? "finished." : "suspended."));
 				Statistics.CountTime(Statistics.executionStartTime, executionEndTime, "Execution time:\t", Settings.summaryLog);
 				Statistics.CountDocs((Server)null, Settings.summaryLog, true);

@@ -67,7 +67,7 @@ namespace CiteSeeker
 			}
 		
 			// open up a file
-			StreamWriter sw = File.CreateText ("TEMP\\cstemp02.txt");
+			StreamWriter sw = File.CreateText ("TEMP/cstemp02.txt");
 		
 			// write to this file
 			sw.WriteLine (minSimilarityStr);
@@ -78,7 +78,7 @@ namespace CiteSeeker
 			// now start processing
 			Process fastProcess = new Process();
 			fastProcess.StartInfo.FileName = "fstrcmp.exe";
-			fastProcess.StartInfo.Arguments = @"TEMP\cstemp02.txt TEMP\cstemp01.txt";
+			fastProcess.StartInfo.Arguments = @"TEMP/cstemp02.txt TEMP/cstemp01.txt";
 			fastProcess.StartInfo.UseShellExecute = false;
 			fastProcess.StartInfo.CreateNoWindow = true;
 			
@@ -86,14 +86,14 @@ namespace CiteSeeker
 			fastProcess.WaitForExit ();
 
 			// open the file with a stream reader
-			StreamReader sr = File.OpenText ("TEMP\\cstemp01.txt");
+			StreamReader sr = File.OpenText ("TEMP/cstemp01.txt");
 			// read into output
 			output = sr.ReadToEnd ();
 			try
 			{
 				sr.Close ();
-				File.Delete ("TEMP\\cstemp01.txt");
-				File.Delete ("TEMP\\cstemp02.txt");
+				File.Delete ("TEMP/cstemp01.txt");
+				File.Delete ("TEMP/cstemp02.txt");
 			}
 			catch	// usually catches an exception when file deletion fails because the process has already deleted the file or has not created it at all (happens when similarity = 100% between searchString & contentString)
 			{}	// do nothing since no error message is necessary

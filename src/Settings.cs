@@ -7,43 +7,43 @@ namespace CiteSeeker
 	public class Settings
 	{
 		// GENERAL SETTINGS
-        public const string  logsDirectory 			            = "LOGS\\";	
-        public const string  inputsDirectory 			        = "INPUTS\\";	
-        public const string  dataDirectory 				        = "DATA\\";								
-        public const string  downsDirectory 			        = "DOWNS\\";							
-        public const string  tempDirectory 				        = "TEMP\\";								
+        public const string  logsDirectory 			            = "LOGS/";	
+        public const string  inputsDirectory 			        = "INPUTS/";	
+        public const string  dataDirectory 				        = "DATA/";								
+        public const string  downsDirectory 			        = "DOWNS/";							
+        public const string  tempDirectory 				        = "TEMP/";								
 
 		// OUTPUT FILES
-        public const string  emailsLogFile 			            = @"LOGS\emails.log";
+        public const string  emailsLogFile 			            = @"LOGS/emails.log";
         /// <summary>
         /// These paths repeat the LOGS folder name, so logsDirectory and these paths must be
         /// changed together.
         /// </summary>
-        public const string  summaryLogFile 			        = @"LOGS\summary.log";
-        public const string  successLogFile 			        = @"LOGS\success.log";
-        public const string  errorLogFile 				        = @"LOGS\errors.log";
-        public const string  debugLogFile 				        = @"LOGS\debug.log";
-        public const string  completedLogFile 			        = @"LOGS\completed.log";				
+        public const string  summaryLogFile 			        = @"LOGS/summary.log";
+        public const string  successLogFile 			        = @"LOGS/success.log";
+        public const string  errorLogFile 				        = @"LOGS/errors.log";
+        public const string  debugLogFile 				        = @"LOGS/debug.log";
+        public const string  completedLogFile 			        = @"LOGS/completed.log";				
 
 		// INPUT FILES
-        public const string  startPointsFile 			        = @"INPUTS\startpoints.txt";			
-        public const string  searchStringsFile		            = @"INPUTS\searchstrings.txt";			
-		public const string  forbiddenDomainsFile		        = @"INPUTS\forbiddendomains.txt";		
-		public const string  stayWithinDomainsFile		        = @"INPUTS\staywithindomains.txt";		
+        public const string  startPointsFile 			        = @"INPUTS/startpoints.txt";			
+        public const string  searchStringsFile		            = @"INPUTS/searchstrings.txt";			
+		public const string  forbiddenDomainsFile		        = @"INPUTS/forbiddendomains.txt";		
+		public const string  stayWithinDomainsFile		        = @"INPUTS/staywithindomains.txt";		
 
 		// LOCAL DATA FILES
-        public const string  pendingServersQueueFile            = @"DATA\pendingServersQueue.dat";
-        public const string  completedServersTableFile          = @"DATA\completedServersTable.dat";
-		public const string  currentServerFile 			        = @"DATA\currentServer.dat";			
+        public const string  pendingServersQueueFile            = @"DATA/pendingServersQueue.dat";
+        public const string  completedServersTableFile          = @"DATA/completedServersTable.dat";
+		public const string  currentServerFile 			        = @"DATA/currentServer.dat";			
 
 		// LOCAL TEMP FILES
-        public const string  zipFile 					        = @"DOWNS\cstemp01.zip";
-        public const string  gzFile 					        = @"DOWNS\cstemp01.gz";
-        public const string  tarFile 					        = @"DOWNS\cstemp01.tar";
-        public const string  tgzFile 					        = @"DOWNS\cstemp01.tgz";
-        public const string  tempFile1 					        = @"TEMP\cstemp01.txt";					
-        public const string  tempFile2 					        = @"TEMP\cstemp02.txt";					
-        public const string  tempFile3 					        = @"TEMP\cstemp03.txt";					
+        public const string  zipFile 					        = @"DOWNS/cstemp01.zip";
+        public const string  gzFile 					        = @"DOWNS/cstemp01.gz";
+        public const string  tarFile 					        = @"DOWNS/cstemp01.tar";
+        public const string  tgzFile 					        = @"DOWNS/cstemp01.tgz";
+        public const string  tempFile1 					        = @"TEMP/cstemp01.txt";					
+        public const string  tempFile2 					        = @"TEMP/cstemp02.txt";					
+        public const string  tempFile3 					        = @"TEMP/cstemp03.txt";					
 
 		// OTHER FILES
         public const string  thisProgram 				        = @"CiteSeeker.exe";					
