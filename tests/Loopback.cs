@@ -143,6 +143,7 @@ namespace CiteSeeker.Tests
 		public void Dispose()
 		{
 			Directory.SetCurrentDirectory(oldFolder);
+			Settings.form.Dispose();
 			try { Directory.Delete(Folder, true); } catch {}
 		}
 	}
