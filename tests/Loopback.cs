@@ -147,4 +147,44 @@ namespace CiteSeeker.Tests
 			try { Directory.Delete(Folder, true); } catch {}
 		}
 	}
+
+	/// <summary>
+	/// Closes each modal window that opens, as a user's OK would, keeping its
+	/// caption and the texts of its controls.
+	/// </summary>
+	public class ModalCloser : IDisposable
+	{
+		public readonly List<string> Texts = new List<string>();
+		private readonly System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer();
+
+		public ModalCloser()
+		{
+			timer.Interval = 100;
+			timer.Tick += delegate
+			{
+				foreach(Form form in new List<Form>(GetOpenForms()))
+				{
+					if(!form.Modal || !form.Visible)
+						continue;
+					string text = form.Text;
+					foreach(Control control in form.Controls)
+						text += "\n" + control.Text;
+					Texts.Add(text);
+					form.Close();
+				}
+			};
+			timer.Start();
+		}
+
+		private static IEnumerable<Form> GetOpenForms()
+		{
+			foreach(Form form in Application.OpenForms)
+				yield return form;
+		}
+
+		public void Dispose()
+		{
+			timer.Dispose();
+		}
+	}
 }

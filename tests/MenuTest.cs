@@ -42,6 +42,12 @@ namespace CiteSeeker.Tests
 
 				WaitForStatus("Search paused.");
 				Assert.True(Settings.form.menuItemMemoryUsage.Enabled);
+				using(ModalCloser closer = new ModalCloser())
+				{
+					Settings.form.menuItemMemoryUsage.PerformClick();
+					string usage = Assert.Single(closer.Texts);
+					Assert.Contains("Pending servers:\t0\nCompleted servers:\t0\nCurrent server:\t" + site.Root + "\nPending documents:\t0\nCompleted documents:\t2\n", usage);
+				}
 				Thread.Sleep(300);
 				Assert.False(site.WasRequested("/p2.html"));
 

@@ -48,6 +48,24 @@ namespace CiteSeeker.Tests
 			}
 		}
 
+		[Fact]
+		public void MissingStartPointsShowTheIOErrorAndResetTheMenus()
+		{
+			using(Scratch scratch = new Scratch("", SearchStrings))
+			using(ModalCloser closer = new ModalCloser())
+			{
+				File.Delete("INPUTS/startpoints.txt");
+
+				MainClass.Start();
+
+				Assert.StartsWith("IO Error", Assert.Single(closer.Texts));
+				Assert.Contains("File INPUTS\\startpoints.txt does not exist or is corrupt.", scratch.Read("LOGS/errors.log"));
+				Assert.Equal("The search has been finished.", Settings.form.statusBarPanel1.Text);
+				Assert.True(Settings.form.menuItemNew.Enabled);
+				Assert.False(Settings.form.menuItemSuspend.Enabled);
+			}
+		}
+
 		private static object CallPrivate(Type type, string method, params object[] arguments)
 		{
 			try
