@@ -120,6 +120,27 @@ namespace CiteSeeker.Tests
 		}
 
 		[Fact]
+		public void ServersOutsideTheStayWithinDomainsAreNotVisited()
+		{
+			using(LoopbackServer a = new LoopbackServer())
+			using(LoopbackServer b = new LoopbackServer())
+			{
+				a.Add("/", "<html>home</html>");
+				a.Add("/index.html", "<html><a href=\"" + b.Root + "x.html\">b</a>\n<a href=\"in.html\">a</a></html>");
+				using(Scratch scratch = new Scratch(a.Root + "index.html\n" + b.Root + "y.html\n", SearchStrings))
+				{
+					scratch.Write("INPUTS/staywithindomains.txt", a.Root + "\n");
+
+					MainClass.Start();
+
+					Assert.True(a.WasRequested("/in.html"));
+					Assert.Empty(b.Requests);
+					Assert.DoesNotContain(b.Root, scratch.Read("LOGS/completed.log"));
+				}
+			}
+		}
+
+		[Fact]
 		public void DomainChecksTakeSuffixesAndPrefixes()
 		{
 			Settings.stayWithinDomains = new string[] { ".edu", "http://www.example.com/pub/" };
