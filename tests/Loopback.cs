@@ -162,7 +162,7 @@ namespace CiteSeeker.Tests
 			timer.Interval = 100;
 			timer.Tick += delegate
 			{
-				foreach(Form form in new List<Form>(GetOpenForms()))
+				foreach(Form form in new System.Collections.ArrayList(Application.OpenForms))
 				{
 					if(!form.Modal || !form.Visible)
 						continue;
@@ -174,12 +174,6 @@ namespace CiteSeeker.Tests
 				}
 			};
 			timer.Start();
-		}
-
-		private static IEnumerable<Form> GetOpenForms()
-		{
-			foreach(Form form in Application.OpenForms)
-				yield return form;
 		}
 
 		public void Dispose()
