@@ -560,10 +560,12 @@ namespace CiteSeeker
 		{
 			Process myCommand = new Process();
 			myCommand.StartInfo.FileName = "pkunzip.exe";
-			myCommand.StartInfo.Arguments = "-vt" + ' ' + fileName + ' ' + ">TEMP/cstemp01.txt";
+			myCommand.StartInfo.Arguments = "-vt" + ' ' + fileName;
 			myCommand.StartInfo.UseShellExecute = false;
 			myCommand.StartInfo.CreateNoWindow = true;
+			myCommand.StartInfo.RedirectStandardOutput = true;
 			myCommand.Start();
+			File.WriteAllText("TEMP/cstemp01.txt", myCommand.StandardOutput.ReadToEnd());
 			myCommand.WaitForExit();
 			StreamReader myFile = File.OpenText("TEMP/cstemp01.txt");
 			string stringArchive = myFile.ReadToEnd();
@@ -615,10 +617,12 @@ namespace CiteSeeker
 		{
 			Process myCommand = new Process();
 			myCommand.StartInfo.FileName = "pkunzip.exe";
-			myCommand.StartInfo.Arguments = "-c " + archive + ' ' + file + ' ' + '>' + "TEMP/cstemp01.txt";
+			myCommand.StartInfo.Arguments = "-c " + archive + ' ' + file;
 			myCommand.StartInfo.UseShellExecute = false;
 			myCommand.StartInfo.CreateNoWindow = true;
+			myCommand.StartInfo.RedirectStandardOutput = true;
 			myCommand.Start();
+			File.WriteAllText("TEMP/cstemp01.txt", myCommand.StandardOutput.ReadToEnd());
 			myCommand.WaitForExit();
 			StreamReader myFile = File.OpenText("TEMP/cstemp01.txt");
 			string output = myFile.ReadToEnd();
@@ -753,10 +757,12 @@ namespace CiteSeeker
 				tgz = "z";
 			Process myCommand = new Process();
 			myCommand.StartInfo.FileName = "tar-11~1.exe";
-			myCommand.StartInfo.Arguments = "-t" + tgz + " " + "<" + archive + ' ' + ">TEMP/cstemp01.txt";
+			myCommand.StartInfo.Arguments = "-t" + tgz + "f " + archive;
 			myCommand.StartInfo.UseShellExecute = false;
 			myCommand.StartInfo.CreateNoWindow = true;
+			myCommand.StartInfo.RedirectStandardOutput = true;
 			myCommand.Start();
+			File.WriteAllText("TEMP/cstemp01.txt", myCommand.StandardOutput.ReadToEnd());
 			myCommand.WaitForExit();
 			StreamReader myFile = File.OpenText("TEMP/cstemp01.txt");
 			string stringArchive = myFile.ReadToEnd();
@@ -785,7 +791,7 @@ namespace CiteSeeker
 					tgz = "z";
 				myCommand = new Process();
 				myCommand.StartInfo.FileName = "../tar-11~1.exe";
-				myCommand.StartInfo.Arguments = "-xp" + tgz + ' ' + file + ' ' + ' ' + '<' + archive;
+				myCommand.StartInfo.Arguments = "-xp" + tgz + "f " + archive + ' ' + file;
 				myCommand.StartInfo.UseShellExecute = false;
 				myCommand.StartInfo.CreateNoWindow = true;
 				myCommand.Start();
@@ -814,7 +820,8 @@ namespace CiteSeeker
 			for(int i = 0; i < nameArchive.Length; i++)
 			{
 				Server.WaitOnPause();
-				nameArchive[i] = nameArchive[i].Trim().ToLower();
+				string member = nameArchive[i].Trim();
+				nameArchive[i] = member.ToLower();
 				if(nameArchive[i] == "" || nameArchive[i].EndsWith("/") || nameArchive[i].EndsWith("\\") || !IsPermittedFormat(nameArchive[i]) || !IsLocalEntryName(nameArchive[i]))
 					continue;
 				URL = origURL + '/' + nameArchive[i];
@@ -824,7 +831,7 @@ namespace CiteSeeker
 				
 				try
 				{
-					UntarPdfPs(archive,nameArchive[i]);
+					UntarPdfPs(archive,member);
 				}
 				catch(OutOfMemoryException oMEx)
 				{
@@ -843,13 +850,13 @@ namespace CiteSeeker
 				try
 				{
 					if(nameArchive[i].EndsWith(".pdf"))
-						SearchPdf("DOWNS/" + nameArchive[i]);
+						SearchPdf("DOWNS/" + member);
 					else if(nameArchive[i].EndsWith(".ps"))
-						SearchPs("DOWNS/" + nameArchive[i], null);
+						SearchPs("DOWNS/" + member, null);
 					else
 					{
 						URL = origURL;
-						SearchForReferences("DOWNS/" + nameArchive[i], null);
+						SearchForReferences("DOWNS/" + member, null);
 					}
 				}
 				catch(OutOfMemoryException oMEx)
@@ -863,12 +870,12 @@ namespace CiteSeeker
 					IOoperation.WriteError(URL + "\t" + exMessage);
 				}
 
-				int slashIndex = nameArchive[i].IndexOf("/");
+				int slashIndex = member.IndexOf("/");
 				//delete unnecessary directories
 				try
 				{
 					if(slashIndex != -1)
-						Directory.Delete("DOWNS" + '/' + nameArchive[i].Substring(0,slashIndex),true);
+						Directory.Delete("DOWNS" + '/' + member.Substring(0,slashIndex),true);
 				}
 				catch {}
 			}

@@ -118,7 +118,7 @@ namespace CiteSeeker.Tests
 				MakePs("Made/Paper.ps");
 				Run("tar", "-czf made.tgz Made/Paper.ps");
 				Assert.Contains("/archive.tgz/made/paper.ps\t", Search(scratch, "archive.tgz", "made.tgz"));
-				Assert.False(Directory.Exists("DOWNS/made"));
+				Assert.False(Directory.Exists("DOWNS/Made"));
 			}
 		}
 
