@@ -85,8 +85,8 @@ namespace CiteSeeker
 			fastProcess.Start();
 			fastProcess.WaitForExit ();
 
-			// open the file with a stream reader
-			StreamReader sr = File.OpenText ("TEMP/cstemp01.txt");
+			// open the file with a reader; a perfect match (similarity = 100%) leaves no file
+			TextReader sr = File.Exists ("TEMP/cstemp01.txt") ? (TextReader) File.OpenText ("TEMP/cstemp01.txt") : new StringReader ("OK.\n1\n" + searchString);
 			// read into output
 			output = sr.ReadToEnd ();
 			try

@@ -63,11 +63,13 @@ namespace CiteSeeker.Tests
 			using(Scratch scratch = new Scratch("", SearchTest.SearchStrings))
 			{
 				Settings.fuzzyLimit = 0.75;
-				scratch.Write("page.html", "<html>see J. Smith, Fast Rendring of Curves, 2001, and K. Brown: Vector Fiends.</html>");
+				scratch.Write("page.html", "<html>see J. Smith, Fast Rendring of Curves, 2001, and K. Brown: Vector Fiends.\nA. Doe: parallel sorting networks and more</html>");
 				string success = Search(scratch, "page.html", "page.html");
 				Assert.Contains("/page.html\t", success);
 				Assert.Contains("smith: fast rendering of curves\t0.9583\tfast rendring of curves,", success);
 				Assert.DoesNotContain("brown: vector fields in motion", success);
+				// a perfect match leaves the tool's output file unwritten
+				Assert.Contains("doe: parallel sorting networks\t1\tparallel sorting networks", success);
 			}
 		}
 
