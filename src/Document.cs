@@ -133,7 +133,7 @@ namespace CiteSeeker
 
 		static Regex r = new Regex("(?:href\\s*=)"						//find 'href='
 			+ "(?:[\\s\"']*)"											//allow arbitrary number of whitespaces, quotations
-			+ "(?!location.|javascript|.*css|.*this\\.)"				//must not begine with location. or javascript or css or this.
+			+ "(?!location.|javascript|[^\\s>]*css|[^\\s>]*this\\.)"	//must not begine with location. or javascript, nor hold css or this. before a whitespace or tag delimiter
 			+ "(.*?)"													//then accepts anything lazily
 			+ "(?:[\\s>\"'])",											//up until a whitespace, tag delimiter, or quote
 			RegexOptions.IgnoreCase | RegexOptions.Compiled);

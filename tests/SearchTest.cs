@@ -167,15 +167,15 @@ namespace CiteSeeker.Tests
 			using(LoopbackServer a = new LoopbackServer())
 			{
 				a.Add("/", "<html>home</html>");
-				// one link a line: the pattern's look-ahead for "css" reaches to the end of the line
-				a.Add("/dir/sub/index.html", string.Join("\n", new string[] { "<a href=\"rel.html\">", "<a href='/abs.html'>", "<a href=\"../up.html\">",
+				// one link a line, but for a stylesheet after bleed.html
+				a.Add("/dir/sub/index.html", string.Join("\n", new string[] { "<a href=\"rel.html\">", "<a href=\"bleed.html\">b</a> <link rel=\"stylesheet\" href=\"style.css\">", "<a href='/abs.html'>", "<a href=\"../up.html\">",
 					"<a href=\"./same.html\">", "<a href=\"mailto:x@y.org\">", "<a href=\"#top\">", "<a href=\"javascript:go()\">",
 					"<a href=\"style.css\">", "<a href=\"setup.exe\">", "<a href=\"q.html?x=1#f\">", "<a href=\"a/a/a/deep.html\">" }));
 				using(Scratch scratch = new Scratch(a.Root + "dir/sub/index.html\n", SearchStrings))
 				{
 					MainClass.Start();
 
-					foreach(string path in new string[] { "/dir/sub/rel.html", "/abs.html", "/dir/up.html", "/dir/sub/same.html", "/dir/sub/q.html" })
+					foreach(string path in new string[] { "/dir/sub/rel.html", "/dir/sub/bleed.html", "/abs.html", "/dir/up.html", "/dir/sub/same.html", "/dir/sub/q.html" })
 						Assert.True(a.WasRequested(path), path);
 					foreach(string path in a.Requests)
 						Assert.True(path.IndexOfAny(new char[] { '@', '(', '#' }) == -1 && !path.EndsWith(".css") && !path.EndsWith(".exe") && !path.EndsWith("deep.html"), path);
