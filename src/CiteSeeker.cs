@@ -428,13 +428,13 @@ namespace CiteSeeker
 		#region Private Methods
 
 		/// <summary>
-		/// A length of zero or less (unknown) falls back to a 10,000,000-byte buffer, and longer
-		/// bodies are cut at that size. Reading stops when the buffer is full, because Read with
+		/// A length of zero or less (unknown) or above 10,000,000 bytes gets a buffer of that size,
+		/// and longer bodies are cut at it. Reading stops when the buffer is full, because Read with
 		/// zero bytes left returns 0.
 		/// </summary>
 		private void CopyStreamIntoByteArray(long contentLength)
 		{
-			if(contentLength <= 0)
+			if(contentLength <= 0 || contentLength > maxDownloadSize)
 			{
 				contentLength = maxDownloadSize;
 			}
@@ -480,10 +480,15 @@ namespace CiteSeeker
 
 			helperStream = myResponse.GetResponseStream();
 
-			CopyStreamIntoByteArray(myResponse.ContentLength);
-
-			myResponse.Close();
-			helperStream.Close();
+			try
+			{
+				CopyStreamIntoByteArray(myResponse.ContentLength);
+			}
+			finally
+			{
+				myResponse.Close();
+				helperStream.Close();
+			}
 
 			// eliminate any referencing
 			myRequest = null;

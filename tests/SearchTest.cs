@@ -19,7 +19,9 @@ namespace CiteSeeker.Tests
 			{
 				a.Add("/", "<html>home</html>");
 				a.Add("/index.html", "<html>see J. Smith, Fast rendering of curves, 2001. <a href=\"page2.html\">2</a> <a href=\"" + b.Root + "other.html\">b</a></html>");
-				a.Add("/page2.html", "<html>A. Doe: parallel sorting networks. <a href=\"none.html\">n</a></html>");
+				a.Add("/page2.html", "<html>A. Doe: parallel sorting networks. <a href=\"none.html\">n</a> <a href=\"big.html\">b</a></html>");
+				// a body is cut at 10,000,000 bytes
+				a.Add("/big.html", new string('x', 10000000) + " Smith, fast rendering of curves");
 				a.Add("/none.html", "<html>Smith wrote nothing here about curves.</html>");
 				b.Add("/", "<html>home</html>");
 				b.Add("/other.html", "<html>Brown. Vector fields in motion.</html>");
@@ -36,6 +38,8 @@ namespace CiteSeeker.Tests
 					Assert.Contains("brown: vector fields in motion", success);
 					Assert.DoesNotContain(a.Root + "none.html\t", success);
 					Assert.True(a.WasRequested("/none.html"));
+					Assert.True(a.WasRequested("/big.html"));
+					Assert.DoesNotContain(a.Root + "big.html\t", success);
 					string completed = scratch.Read("LOGS/completed.log");
 					Assert.Contains(a.Root + "\n", completed);
 					Assert.Contains(b.Root + "\n", completed);
