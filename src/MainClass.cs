@@ -528,11 +528,12 @@ namespace CiteSeeker
 			}
 			catch (Exception exc)
 			{
-				// This is the last-resort handler: it writes only to this file and leaves the
-				// interface untouched.
+				// This is the last-resort handler: it writes only to this file, then frees the
+				// resources and resets the interface.
 				StreamWriter tmp_4 = File.AppendText("emergency.txt");
 				tmp_4.WriteLine("In MainClass.Start(): " + exc.Message);
 				tmp_4.Close();
+				Finalize();
 			}
 		}
 	}

@@ -281,7 +281,8 @@ namespace CiteSeeker
         /// </summary>
         public static void Finalize()
         {
-			if(isDebugMode)
+			// the debug log stays null when an earlier log failed to open on the first search
+			if(isDebugMode && debugLog != null)
 			{
 				debugLog.Close();	
 			}

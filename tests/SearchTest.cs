@@ -68,6 +68,21 @@ namespace CiteSeeker.Tests
 				Assert.True(Settings.form.menuItemNew.Enabled);
 				Assert.False(Settings.form.menuItemSuspend.Enabled);
 			}
+
+			// an error after the search started resets the menus too
+			using(LoopbackServer a = new LoopbackServer())
+			using(Scratch scratch = new Scratch(a.Root + "index.html\n", SearchStrings))
+			{
+				// as on a first search, whose debug log this failure leaves unopened
+				Settings.debugLog = null;
+				Directory.CreateDirectory("LOGS/summary.log");
+
+				MainClass.Start();
+
+				Assert.Contains("In MainClass.Start(): ", scratch.Read("emergency.txt"));
+				Assert.True(Settings.form.menuItemNew.Enabled);
+				Assert.False(Settings.form.menuItemSuspend.Enabled);
+			}
 		}
 
 		private static object CallPrivate(Type type, string method, params object[] arguments)
