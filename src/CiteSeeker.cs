@@ -514,6 +514,9 @@ namespace CiteSeeker
 
 	public class IOoperation
 	{
+		// the error log's writer is replaced on each call, so writers lock on this instead
+		private static object errorLogLock = new object();
+
 		// responsible for displaying debug messages
 		public static void WriteLine(string output)
 		{
@@ -546,7 +549,7 @@ namespace CiteSeeker
 		}
 		public static void WriteError(string error)
 		{
-			lock(Settings.errorLog)
+			lock(errorLogLock)
 			{
 				try
 				{
@@ -757,9 +760,10 @@ namespace CiteSeeker
 				}
 
 				string serverName = uri.Scheme + "://" + uri.Authority + '/';
+				int pathStart = startPoints[i].IndexOf('/', uri.Scheme.Length + 3) + 1;
 				startPoints[i] =
-					serverName + (startPoints[i].Length > serverName.Length ?
-					startPoints[i].Substring(serverName.Length) : "");
+					serverName + (pathStart > 0 ?
+					startPoints[i].Substring(pathStart) : "");
 
 				try
 				{
@@ -808,8 +812,9 @@ namespace CiteSeeker
 		{
 			System.Uri uri = new System.Uri(URL);
 			string serverName = uri.Scheme + "://" + uri.Authority + '/';
+			int pathStart = URL.IndexOf('/', uri.Scheme.Length + 3) + 1;
 			return serverName +
-				(URL.Length > serverName.Length ? URL.Substring(serverName.Length) : "");
+				(pathStart > 0 ? URL.Substring(pathStart) : "");
 		}
 		public static string[] GetStrings(string file, bool isURL)
 		{

@@ -330,7 +330,8 @@ namespace CiteSeeker
 			string serverName = myUri.Scheme + "://" + myUri.Authority + '/';
 			CheckWildcardDomains(serverName); //throws InvalidReference
 			//modify URL (trim URL for being longer than serverName!)
-			URL = serverName + (URL.Length>serverName.Length ? URL.Substring(serverName.Length) : "");
+			int pathStart = URL.IndexOf('/', myUri.Scheme.Length + 3) + 1;
+			URL = serverName + (pathStart > 0 ? URL.Substring(pathStart) : "");
 			CheckIfPermittedDomain(URL); //throws InvalidReference
 
 				//Initiate the servername and document location.
