@@ -760,10 +760,7 @@ namespace CiteSeeker
 				}
 
 				string serverName = uri.Scheme + "://" + uri.Authority + '/';
-				int pathStart = startPoints[i].IndexOf('/', uri.Scheme.Length + 3) + 1;
-				startPoints[i] =
-					serverName + (pathStart > 0 ?
-					startPoints[i].Substring(pathStart) : "");
+				startPoints[i] = ParseUri(startPoints[i]);
 
 				try
 				{
@@ -808,7 +805,7 @@ namespace CiteSeeker
 				}
 			}
 		}
-		private static string ParseUri(string URL)
+		public static string ParseUri(string URL)
 		{
 			System.Uri uri = new System.Uri(URL);
 			string serverName = uri.Scheme + "://" + uri.Authority + '/';

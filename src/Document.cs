@@ -330,8 +330,7 @@ namespace CiteSeeker
 			string serverName = myUri.Scheme + "://" + myUri.Authority + '/';
 			CheckWildcardDomains(serverName); //throws InvalidReference
 			//modify URL (trim URL for being longer than serverName!)
-			int pathStart = URL.IndexOf('/', myUri.Scheme.Length + 3) + 1;
-			URL = serverName + (pathStart > 0 ? URL.Substring(pathStart) : "");
+			URL = IOoperation.ParseUri(URL);
 			CheckIfPermittedDomain(URL); //throws InvalidReference
 
 				//Initiate the servername and document location.
