@@ -98,40 +98,40 @@ namespace CiteSeeker
 		{
 			IOoperation.WriteLine(URL);
 			Settings.CreateDirectories();
-			string oldURL = "";
+			string fullURL = "";
 			string fragmentlessURL = URL;
 
 			DateTime dtStart = DateTime.Now;
-			content = web.ConnectToNet(URL, ref oldURL);
+			content = web.ConnectToNet(URL, ref fullURL);
 			web.ReleaseResponse();
 			DateTime dtEnd = DateTime.Now;
 			IOoperation.CountTime(dtStart,dtEnd,"Download time:\t");
 
 			//if redirected
-			if(URL != oldURL)
+			if(URL != fullURL)
 			{
-				IOoperation.WriteLine("Full URL: " + oldURL);
-				Uri myUri = new Uri(oldURL);
-				RemoveFragmentsFromURL(myUri,ref oldURL);
+				IOoperation.WriteLine("Full URL: " + fullURL);
+				Uri myUri = new Uri(fullURL);
+				RemoveFragmentsFromURL(myUri,ref fullURL);
 			}
 
 			try
 			{
 				//mark the redirected URL as completed
-				if(URL != oldURL)
-					server.CompletedDocsTable.Add(oldURL, null);
+				if(URL != fullURL)
+					server.CompletedDocsTable.Add(fullURL, null);
 			}
 			finally
 			{
 				//mark the original URL as completed
 				server.CompletedDocsTable.Add(URL, null);
-				if(URL != oldURL)
-					URL = oldURL;
+				if(URL != fullURL)
+					URL = fullURL;
 			}
 			server.PendingDocsTable.Remove(fragmentlessURL);
 		}
 
-		static Regex r = new Regex("(?:href\\s*=)"						//find 'href='
+		static Regex hrefPattern = new Regex("(?:href\\s*=)"						//find 'href='
 			+ "(?:[\\s\"']*)"											//allow arbitrary number of whitespaces, quotations
 			+ "(?!location.|javascript|[^\\s>]*css|[^\\s>]*this\\.)"	//must not begine with location. or javascript, nor hold css or this. before a whitespace or tag delimiter
 			+ "(.*?)"													//then accepts anything lazily
@@ -505,11 +505,11 @@ namespace CiteSeeker
 
 		public static string ReduceWhiteSpace(ref string contentString)
 		{
-			string [] halfOfContent = contentString.Split(null);
+			string [] words = contentString.Split(null);
 			contentString = "";
-			for(int i = 0; i < halfOfContent.Length; i++)
-				if(halfOfContent[i].Trim() != "")
-					contentString += halfOfContent[i] + " ";
+			for(int i = 0; i < words.Length; i++)
+				if(words[i].Trim() != "")
+					contentString += words[i] + " ";
 			if(contentString.Length > 0)
 				contentString = contentString.Remove(contentString.Length-1,1);
 			return contentString;
@@ -643,10 +643,10 @@ namespace CiteSeeker
 
 		private void WriteContentToFile(string file)
 		{
-			FileStream writeZipFile = new FileStream(file, FileMode.Create,FileAccess.Write);
-				writeZipFile.Write(content,0,content.Length);
-			writeZipFile.Close();
-			writeZipFile = null;
+			FileStream writeFile = new FileStream(file, FileMode.Create,FileAccess.Write);
+				writeFile.Write(content,0,content.Length);
+			writeFile.Close();
+			writeFile = null;
 		}
 
 		private void Unzip()
@@ -954,23 +954,23 @@ namespace CiteSeeker
 
 		private void ReadFromFileToContent(string file)
 		 {
-			FileStream readZipFile = new FileStream(file, FileMode.Open, FileAccess.Read);
-			int max = (int) readZipFile.Length;
+			FileStream readFile = new FileStream(file, FileMode.Open, FileAccess.Read);
+			int max = (int) readFile.Length;
 			int totalRead = 0;
 			int bytesSizeRemains = max;
 			int bytesRead;
 
 			content = null;
 			byte []arrayBytes = new byte[max];
-			while ((bytesRead = readZipFile.Read(arrayBytes, totalRead, bytesSizeRemains)) > 0)
+			while ((bytesRead = readFile.Read(arrayBytes, totalRead, bytesSizeRemains)) > 0)
 			{
 				totalRead += bytesRead;
 				bytesSizeRemains -= bytesRead; 
 			}
 			content = arrayBytes;
 			arrayBytes = null;
-			readZipFile.Close();
-			readZipFile = null;
+			readFile.Close();
+			readFile = null;
 		}
 
 		private void SearchPs(string file, string contentString)
@@ -1124,7 +1124,7 @@ namespace CiteSeeker
 			ScheduleSearchForKeywords(contentString);
 
 			Settings.form.statusBarPanel1.Text = "Getting URLs...";
-			for(Match m = r.Match(contentString) ; m.Success ; m = m.NextMatch() )
+			for(Match m = hrefPattern.Match(contentString) ; m.Success ; m = m.NextMatch() )
 			{
 				string refURL = m.Groups[1].ToString();
 				DocumentLocation docLocation;

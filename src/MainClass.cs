@@ -188,10 +188,10 @@ namespace CiteSeeker
 			}
 			catch (Exception)
 			{
-				string tmp = "In MainClass.ReadStayWithinDomains(): File INPUTS\\staywithindomains.txt is corrupt.";
-				MessageBox.Show(tmp, "IO Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
-				IOoperation.WriteLine(tmp);
-				IOoperation.WriteError(tmp);
+				string message = "In MainClass.ReadStayWithinDomains(): File INPUTS\\staywithindomains.txt is corrupt.";
+				MessageBox.Show(message, "IO Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+				IOoperation.WriteLine(message);
+				IOoperation.WriteError(message);
 				// Each error path finalizes and sets the status itself. It returns 1 so that Start
 				// only returns and does not finalize a second time.
 				Finalize();
@@ -233,10 +233,10 @@ namespace CiteSeeker
 				}
 				catch
 				{
-					string tmp = "In MainClass.ReadForbiddendDomains(): File INPUTS\\forbiddendomains.txt is corrupt.";
-					MessageBox.Show(tmp, "IO Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
-					IOoperation.WriteLine(tmp);
-					IOoperation.WriteError(tmp);
+					string message = "In MainClass.ReadForbiddendDomains(): File INPUTS\\forbiddendomains.txt is corrupt.";
+					MessageBox.Show(message, "IO Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+					IOoperation.WriteLine(message);
+					IOoperation.WriteError(message);
 					Finalize();
 					Settings.form.statusBarPanel1.Text = "The search has been finished.";
 					returnValue = 1;
@@ -265,9 +265,9 @@ namespace CiteSeeker
 			}
 			catch
 			{
-				string tmp = "In MainClass.LoadData(): Error while loading data structures.";
-				IOoperation.WriteLine(tmp);
-				IOoperation.WriteError(tmp);
+				string message = "In MainClass.LoadData(): Error while loading data structures.";
+				IOoperation.WriteLine(message);
+				IOoperation.WriteError(message);
 				Finalize();
 				Settings.form.statusBarPanel1.Text = "The search has been finished.";
 				// Finalize has already run, so the rethrow only tells Start to return. No message
@@ -295,14 +295,14 @@ namespace CiteSeeker
 				if (Settings.isGoogleEnabled)
 				{
 					Settings.form.statusBarPanel1.Text = "Invoking Google...";
-					string[] googlesSearchStrings = IOoperation.SearchWithGoogle();
+					string[] googleStartPoints = IOoperation.SearchWithGoogle();
 					IOoperation.WriteLine("BEGIN OF GOOGLE OUTPUT");
 					// A null result adds no start points, but the begin and end markers are still
 					// logged.
-					if (googlesSearchStrings != null)
+					if (googleStartPoints != null)
 					{
 						// set the Google search strings as start points of the search
-						IOoperation.SetStartPoints(googlesSearchStrings);
+						IOoperation.SetStartPoints(googleStartPoints);
 					}
 					IOoperation.WriteLine("END OF GOOGLE OUTPUT");
 				}
@@ -313,10 +313,10 @@ namespace CiteSeeker
 			}
 			catch (Exception)
 			{
-				string tmp = "In MainClass.ReadStartPoints(): File INPUTS\\startpoints.txt does not exist or is corrupt.";
-				MessageBox.Show(tmp, "IO Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
-				IOoperation.WriteLine(tmp);
-				IOoperation.WriteError(tmp);
+				string message = "In MainClass.ReadStartPoints(): File INPUTS\\startpoints.txt does not exist or is corrupt.";
+				MessageBox.Show(message, "IO Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+				IOoperation.WriteLine(message);
+				IOoperation.WriteError(message);
 				Finalize();
 				Settings.form.statusBarPanel1.Text = "The search has been finished.";
 				returnValue = 1;
@@ -343,10 +343,10 @@ namespace CiteSeeker
 			}
 			catch
 			{
-				string tmp = "In MainClass.ReadSearchStrings(): File INPUTS\\searchstrings.txt does not exist or is corrupt.";
-				MessageBox.Show(tmp, "IO Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
-				IOoperation.WriteLine(tmp);
-				IOoperation.WriteError(tmp);
+				string message = "In MainClass.ReadSearchStrings(): File INPUTS\\searchstrings.txt does not exist or is corrupt.";
+				MessageBox.Show(message, "IO Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+				IOoperation.WriteLine(message);
+				IOoperation.WriteError(message);
 				Finalize();
 				Settings.form.statusBarPanel1.Text = "The search has been finished.";
 				returnValue = 1;
@@ -378,9 +378,9 @@ namespace CiteSeeker
 			}
 			catch (Exception exc)
 			{
-				string tmp = "In MainClass.ResumeSearch(): " + exc.Message;
-				IOoperation.WriteLine(tmp);
-				IOoperation.WriteError(tmp);
+				string message = "In MainClass.ResumeSearch(): " + exc.Message;
+				IOoperation.WriteLine(message);
+				IOoperation.WriteError(message);
 			}
 			// The resumed server and the resume flag are cleared whatever the outcome, so the
 			// remaining servers go through the normal loop.
@@ -403,8 +403,8 @@ namespace CiteSeeker
 				{
 	                // The server is taken off the queue before it is searched, so a server that
 	                // throws is not tried again.
-	                Server tmpServer = Server.PopMostReferencedServer();
-					tmpServer.SearchDocuments(myWeb);
+	                Server server = Server.PopMostReferencedServer();
+					server.SearchDocuments(myWeb);
 				}
 				catch (OutOfMemoryException exc)
 				{
@@ -420,9 +420,9 @@ namespace CiteSeeker
 				}
 				catch (Exception exc)
 				{
-					string tmp = "In MainClass.IterateThroughAllServers(): " + exc.Message;
-					IOoperation.WriteLine(tmp);
-					IOoperation.WriteError(tmp);
+					string message = "In MainClass.IterateThroughAllServers(): " + exc.Message;
+					IOoperation.WriteLine(message);
+					IOoperation.WriteError(message);
 				}
             }
 		}
@@ -451,9 +451,9 @@ namespace CiteSeeker
 				catch
 				{
 					// Any failure to construct the connection is reported as lack of memory.
-					string tmp_1 = "In MainClass.Start(): Not enough memory to start the application.";
-					IOoperation.WriteLine(tmp_1);
-					IOoperation.WriteError(tmp_1);
+					string message = "In MainClass.Start(): Not enough memory to start the application.";
+					IOoperation.WriteLine(message);
+					IOoperation.WriteError(message);
 					Finalize();
 					return;
 				}
@@ -498,12 +498,12 @@ namespace CiteSeeker
                
                 // close the stopwatch and count the time
                 DateTime executionEndTime = DateTime.Now;
-				string tmp_2 = "The search has been ";
+				string endMessage = "The search has been ";
 				// A running flag still set here means the queue ran empty; a cleared flag means
 				// the loop was stopped by suspension.
-				tmp_2 += (Settings.isRunning ? "finished." : "suspended.");
-				IOoperation.WriteLine(tmp_2);
-				Settings.form.statusBarPanel1.Text = tmp_2;
+				endMessage += (Settings.isRunning ? "finished." : "suspended.");
+				IOoperation.WriteLine(endMessage);
+				Settings.form.statusBarPanel1.Text = endMessage;
 				IOoperation.CountTime(Statistics.executionStartTime, executionEndTime, "Execution time:\t");
 				IOoperation.CountDocs(null);
 				// write ending statistics
@@ -517,10 +517,10 @@ namespace CiteSeeker
 			}
 			catch (OutOfMemoryException)
 			{
-				string tmp_3 = "Not enough memory to continue!";
-				MessageBox.Show(tmp_3, "Out of Memory", MessageBoxButtons.OK, MessageBoxIcon.Error);
-				IOoperation.WriteLine(tmp_3);
-				IOoperation.WriteError(tmp_3);
+				string message = "Not enough memory to continue!";
+				MessageBox.Show(message, "Out of Memory", MessageBoxButtons.OK, MessageBoxIcon.Error);
+				IOoperation.WriteLine(message);
+				IOoperation.WriteError(message);
 				// Setting the running flag makes Finalize skip serialization, so after running out
 				// of memory the half-built queue and table are not written over the saved state.
 				Settings.isRunning = true;
@@ -530,9 +530,9 @@ namespace CiteSeeker
 			{
 				// This is the last-resort handler: it writes only to this file, then frees the
 				// resources and resets the interface.
-				StreamWriter tmp_4 = File.AppendText("emergency.txt");
-				tmp_4.WriteLine("In MainClass.Start(): " + exc.Message);
-				tmp_4.Close();
+				StreamWriter emergency = File.AppendText("emergency.txt");
+				emergency.WriteLine("In MainClass.Start(): " + exc.Message);
+				emergency.Close();
 				Finalize();
 			}
 		}

@@ -148,28 +148,28 @@ namespace CiteSeeker
 				// do the searching
 				for (int i = start; i <= end; i++)
 				{
-					AuthorsAndPublications aPArray	 = (AuthorsAndPublications)(Settings.keywords[i]);
+					AuthorsAndPublications entry	 = (AuthorsAndPublications)(Settings.keywords[i]);
 					// Offsets are shared by all authors of one entry, so a hit near another
 					// author's accepted hit is skipped.
 					ArrayList offsets = new ArrayList ();
-					for (int j = 0; j < aPArray.Authors.Count; j++)
+					for (int j = 0; j < entry.Authors.Count; j++)
 					{
-						string author	 = (string)(aPArray.Authors[j]);
-						// do the u drel thing
+						string author	 = (string)(entry.Authors[j]);
+						// find the hits of this author
 						int index = contentString.Length-1, previousIndex = -1;	// check author backwards in list (gives chance for publications correctly)
 						while ((index = contentString.LastIndexOf (author, index)) != -1)
 						{
 							// previousIndex still moves here, so a run of closely spaced hits
 							// keeps at most the last one in the text.
 							if (previousIndex != -1 && previousIndex-index < Settings.minExactSearchDistance)
-							{// this u drel is too near to the previous one and therefore likely a false u drel
+							{// this hit is too near to the previous one and therefore likely a false hit
 								previousIndex = index;
 							}
 							else
 							{
 								previousIndex = index;
 
-								// see if there is already an offset near this u drel
+								// see if there is already an offset near this hit
 								if (!IsTooClose (index, offsets))
 								{	// as long as this offset is not too close to other offsets, add this offset
 									offsets.Add (index);
@@ -184,7 +184,7 @@ namespace CiteSeeker
 									}
 									// get the searchPart = the part of contentString after the author, included in this work
 									searchPart = contentString.Substring (index, (contentString.Length-index > Settings.fuzzySearchPartLength ? Settings.fuzzySearchPartLength : contentString.Length-index));
-									index -= author.Length;	// so that the next index auathor search can continue
+									index -= author.Length;	// so that the next author search can continue
 
 									// remove extra whitespace from searchPart
 									searchPart = Document.ReduceWhiteSpace (ref searchPart);
@@ -195,28 +195,28 @@ namespace CiteSeeker
 									// each hit.
 									if (Settings.fuzzyLimit == 1)
 									{		// exact search
-										for (int k = 0; k < aPArray.Publications.Count; k++)
+										for (int k = 0; k < entry.Publications.Count; k++)
 										{
-											if (searchPart.IndexOf ((string)aPArray.Publications[k]) != -1)
+											if (searchPart.IndexOf ((string)entry.Publications[k]) != -1)
 											{
-												IOoperation.WriteLine ("\tSearch successful on "+aPArray.Authors[j]+": "+aPArray.Publications[k]);
+												IOoperation.WriteLine ("\tSearch successful on "+entry.Authors[j]+": "+entry.Publications[k]);
 												searchOK = true;
-												stringsFound += "\t"+aPArray.Authors[j]+": "+aPArray.Publications[k];
+												stringsFound += "\t"+entry.Authors[j]+": "+entry.Publications[k];
 												break;
 											}	// end of if
 										}	// end of for k
 									}	// end of if
 									else
 									{	// fuzzy search
-										for (int k = 0; k < aPArray.Publications.Count; k++)
+										for (int k = 0; k < entry.Publications.Count; k++)
 										{
 											try
 											{
-												if (SearchFuzzy(Settings.fuzzyLimit, (string)(aPArray.Publications[k]), searchPart, ref fuzzyOutput) == 1)
+												if (SearchFuzzy(Settings.fuzzyLimit, (string)(entry.Publications[k]), searchPart, ref fuzzyOutput) == 1)
 												{	// search successful
-													IOoperation.WriteLine ("\tSearch successful on "+aPArray.Authors[j]+": "+aPArray.Publications[k]+"\t\t"+fuzzyOutput);
+													IOoperation.WriteLine ("\tSearch successful on "+entry.Authors[j]+": "+entry.Publications[k]+"\t\t"+fuzzyOutput);
 													searchOK = true;
-													stringsFound += "\t"+aPArray.Authors[j]+": "+aPArray.Publications[k]+"\t"+fuzzyOutput;
+													stringsFound += "\t"+entry.Authors[j]+": "+entry.Publications[k]+"\t"+fuzzyOutput;
 													break;
 												}	// end of if
 											}	// end of try
@@ -224,7 +224,7 @@ namespace CiteSeeker
 											{throw oMe;}
 											catch (Exception e)
 											{
-												string message = "In Concurrency.SearchForKeywords(): Exception while searching for "+aPArray.Publications[k]+"  "+e.Message;
+												string message = "In Concurrency.SearchForKeywords(): Exception while searching for "+entry.Publications[k]+"  "+e.Message;
 												IOoperation.WriteLine ("\t"+message);
 												IOoperation.WriteError (URL+"\t"+message);
 												// The error is flagged and the next publication is
@@ -233,8 +233,8 @@ namespace CiteSeeker
 											}	// end of catch
 										}	// end of for k
 									}	// end of else
-								}	// end of if not too close to other u drels
-							}	// end of if not too near to previous u drel
+								}	// end of if not too close to other hits
+							}	// end of if not too near to previous hit
 						}	// end of while
 					}	// end of for j
 				}	// end of for i
