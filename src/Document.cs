@@ -274,7 +274,7 @@ namespace CiteSeeker
 				throw new InvalidReferenceException("Omitted: #");
 
 			//make complete and absolute URLs
-			baseURL = new string(this.URL.ToCharArray());
+			baseURL = this.URL;
 			if( !IsSupportedProtocol(URL) )
 			{
 				MakeAbsoluteURL(ref baseURL, ref URL);
@@ -520,8 +520,7 @@ namespace CiteSeeker
 			
 			char[] charContent = new Char[content.Length];
 			content.CopyTo(charContent, 0); 
-			string contentString = new string (charContent);
-			return contentString;
+			return new string (charContent);
 		}
 
 		public static bool IsSafeURL(string URL)
@@ -1058,12 +1057,10 @@ namespace CiteSeeker
 		private void SearchPdf(string file)
 		{
 			Settings.form.statusBarPanel1.Text = "Extracting text...";
-			string tempFile;
 			if(file == null)
 			{
-				tempFile = "DOWNS/" + URL.Substring(URL.LastIndexOf('/') + 1);
-				WriteContentToFile(tempFile);
-				file = tempFile;
+				file = "DOWNS/" + URL.Substring(URL.LastIndexOf('/') + 1);
+				WriteContentToFile(file);
 			}
 
 			DateTime startTime = DateTime.Now;

@@ -510,7 +510,7 @@ namespace CiteSeeker
 				Settings.summaryLog = File.AppendText(@"LOGS/summary.log");
 				Settings.summaryLog.WriteLine("The search has been " + (Settings.isRunning ? "finished." : "suspended."));
 				Statistics.CountTime(Statistics.executionStartTime, executionEndTime, "Execution time:\t", Settings.summaryLog);
-				Statistics.CountDocs((Server)null, Settings.summaryLog, true);
+				Statistics.CountDocs(null, Settings.summaryLog, true);
 				Settings.summaryLog.Close();
                 // free resources, if necessary serialize
                 Finalize();
