@@ -473,7 +473,7 @@ namespace CiteSeeker
 
 			DateTime endtime = DateTime.Now;
 
-			string beginning = contentString.Substring(0,contentString.Length>100 ? 100 : contentString.Length);
+			string beginning = contentString.Substring(0,contentString.Length>Settings.paperHeaderLength ? Settings.paperHeaderLength : contentString.Length);
 			beginning = ReduceWhiteSpace(ref beginning);
 			string foundStrings = searcher.StringsFound;
 
@@ -526,7 +526,7 @@ namespace CiteSeeker
 		public static bool IsSafeURL(string URL)
 		{
 			Uri myUri = new Uri(URL);
-			if(myUri.Segments.Length > 10)
+			if(myUri.Segments.Length > Settings.maxUriSegments)
 				return false;
 			int rep_count = 0, max_rep_count = 0;
 			for(int i = 1; i < myUri.Segments.Length; i++)
@@ -537,7 +537,7 @@ namespace CiteSeeker
 				}
 				else
 					rep_count = 0;
-			if(max_rep_count >= 2)
+			if(max_rep_count >= Settings.maxSameUriSegments)
 				return false;
 			return true;
 		}
