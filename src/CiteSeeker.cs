@@ -239,7 +239,7 @@ namespace CiteSeeker
 					
 					if((Statistics.statisticsCount % Settings.flushInterval) == 0)
 					{
-						Statistics.CalculateSize(this, "DATA/currentServer.dat");
+						Statistics.CalculateSize(this, Settings.currentServerFile);
 					}
 				}
 				else if((document.References == null) || (document.References.Count == 0))
@@ -251,7 +251,7 @@ namespace CiteSeeker
 					// after every flushInterval consecutive pops.
 					if(++skipSerializeCounter % Settings.flushInterval == 0)
 					{
-						IOoperation.Serialize(this, "DATA/currentServer.dat");
+						IOoperation.Serialize(this, Settings.currentServerFile);
 					}
 				}
 			}
@@ -290,7 +290,7 @@ namespace CiteSeeker
 					// search suspended
 				catch(SearchSuspendedException e)
 				{
-					IOoperation.Serialize(this, "DATA/currentServer.dat");
+					IOoperation.Serialize(this, Settings.currentServerFile);
 					throw e;
 				}
 					// skip current server
@@ -327,7 +327,7 @@ namespace CiteSeeker
 				// search suspended
 			catch(SearchSuspendedException e)
 			{
-				IOoperation.Serialize(this, "DATA/currentServer.dat");
+				IOoperation.Serialize(this, Settings.currentServerFile);
 				throw e;
 			}
 				// skip current server
@@ -354,7 +354,7 @@ namespace CiteSeeker
 			{
 				// The log is reopened and closed for every entry, so each line is on disk
 				// immediately.
-				Settings.completedLog = File.AppendText("LOGS/completed.log");
+				Settings.completedLog = File.AppendText(Settings.completedLogFile);
 				Settings.completedLog.Write(name);
 				if(isSkipped)
 				{
@@ -555,7 +555,7 @@ namespace CiteSeeker
 				{
 					// The file is reopened on each call and errors are swallowed, because logging
 					// must never throw into the caller.
-					Settings.errorLog = File.AppendText("LOGS/errors.log");
+					Settings.errorLog = File.AppendText(Settings.errorLogFile);
 					Settings.errorLog.WriteLine(error);
 					Settings.errorLog.Close();
 				}
@@ -897,13 +897,13 @@ namespace CiteSeeker
 			BinaryFormatter binaryFormatter = new BinaryFormatter();
 			Server server = null;
 
-			stream = new FileStream("DATA/currentServer.dat",
+			stream = new FileStream(Settings.currentServerFile,
 				FileMode.Open, FileAccess.Read);
 			server = (Server) binaryFormatter.Deserialize(stream);
 			stream.Close();
 				
 				
-			stream = new FileStream("DATA/pendingServersQueue.dat",
+			stream = new FileStream(Settings.pendingServersQueueFile,
 				FileMode.Open, FileAccess.Read);
 			Server.pendingServersQueue = (Queue) binaryFormatter.Deserialize(stream);
 			stream.Close();
@@ -914,7 +914,7 @@ namespace CiteSeeker
 				
 			Server.pendingServersTable.Add(server.Name, server);
 				
-			stream = new FileStream("DATA/completedServersTable.dat",
+			stream = new FileStream(Settings.completedServersTableFile,
 				FileMode.Open, FileAccess.Read);
 			Server.completedServersTable = (Hashtable) binaryFormatter.Deserialize(stream);
 			stream.Close();

@@ -484,7 +484,7 @@ namespace CiteSeeker
 				Statistics.documentsSuccessfullySearched++;
 				try
 				{
-					Settings.successLog = File.AppendText("LOGS" + '/' + "success.log");
+					Settings.successLog = File.AppendText(Settings.successLogFile);
 					Settings.successLog.WriteLine(Statistics.documentsSuccessfullySearched + "\t" + URL + "\t" + beginning + foundStrings);
 					Settings.successLog.Close();
 				}
@@ -558,21 +558,21 @@ namespace CiteSeeker
 		private string[] FindZipFileNames(string fileName)
 		{
 			Process myCommand = new Process();
-			myCommand.StartInfo.FileName = "pkunzip.exe";
+			myCommand.StartInfo.FileName = Settings.unzip;
 			myCommand.StartInfo.Arguments = "-vt" + ' ' + fileName;
 			myCommand.StartInfo.UseShellExecute = false;
 			myCommand.StartInfo.CreateNoWindow = true;
 			myCommand.StartInfo.RedirectStandardOutput = true;
 			myCommand.Start();
-			File.WriteAllText("TEMP/cstemp01.txt", myCommand.StandardOutput.ReadToEnd());
+			File.WriteAllText(Settings.tempFile1, myCommand.StandardOutput.ReadToEnd());
 			myCommand.WaitForExit();
-			StreamReader myFile = File.OpenText("TEMP/cstemp01.txt");
+			StreamReader myFile = File.OpenText(Settings.tempFile1);
 			string stringArchive = myFile.ReadToEnd();
 			
 			try
 			{
 				myFile.Close();
-				File.Delete("TEMP/cstemp01.txt");
+				File.Delete(Settings.tempFile1);
 			}
 			catch {}
 
@@ -591,13 +591,13 @@ namespace CiteSeeker
 		private void UnzipPdf (string archive, string file)
 		{
 			string currentDir = Directory.GetCurrentDirectory();
-			Directory.SetCurrentDirectory("DOWNS/");
+			Directory.SetCurrentDirectory(Settings.downsDirectory);
 			Process myCommand = null;
 			try
 			{
-				archive = archive.Substring("DOWNS/".Length);
+				archive = archive.Substring(Settings.downsDirectory.Length);
 				myCommand = new Process();
-				myCommand.StartInfo.FileName = "../pkunzip.exe";
+				myCommand.StartInfo.FileName = "../" + Settings.unzip;
 				myCommand.StartInfo.Arguments = "-e -o" + ' ' + archive + ' ' + file;
 				myCommand.StartInfo.UseShellExecute = false;
 				myCommand.StartInfo.CreateNoWindow = true;
@@ -615,21 +615,21 @@ namespace CiteSeeker
 		private string UnzipPs(string archive, string file)
 		{
 			Process myCommand = new Process();
-			myCommand.StartInfo.FileName = "pkunzip.exe";
+			myCommand.StartInfo.FileName = Settings.unzip;
 			myCommand.StartInfo.Arguments = "-c " + archive + ' ' + file;
 			myCommand.StartInfo.UseShellExecute = false;
 			myCommand.StartInfo.CreateNoWindow = true;
 			myCommand.StartInfo.RedirectStandardOutput = true;
 			myCommand.Start();
-			File.WriteAllText("TEMP/cstemp01.txt", myCommand.StandardOutput.ReadToEnd());
+			File.WriteAllText(Settings.tempFile1, myCommand.StandardOutput.ReadToEnd());
 			myCommand.WaitForExit();
-			StreamReader myFile = File.OpenText("TEMP/cstemp01.txt");
+			StreamReader myFile = File.OpenText(Settings.tempFile1);
 			string output = myFile.ReadToEnd();
 			
 			try
 			{
 				myFile.Close();
-				File.Delete("TEMP/cstemp01.txt");
+				File.Delete(Settings.tempFile1);
 			}
 			catch {}
 
@@ -652,7 +652,7 @@ namespace CiteSeeker
 		{
 			Settings.form.statusBarPanel1.Text = "Unpacking...";
 			Statistics.archivesChecked++;
-			string archive = "DOWNS/cstemp01.zip";
+			string archive = Settings.zipFile;
 			WriteContentToFile(archive);
 			content = null;
 			string[] nameArchive = FindZipFileNames(archive);
@@ -694,7 +694,7 @@ namespace CiteSeeker
 				try
 				{
 					if(nameArchive[i].EndsWith(".pdf"))
-						SearchPdf("DOWNS/" + MakeShortFileName(nameArchive[i]));
+						SearchPdf(Settings.downsDirectory + MakeShortFileName(nameArchive[i]));
 					else if(nameArchive[i].EndsWith(".ps"))
 						SearchPs(null, output);
 					else
@@ -755,21 +755,21 @@ namespace CiteSeeker
 			if(archive.EndsWith(".tgz"))
 				tgz = "z";
 			Process myCommand = new Process();
-			myCommand.StartInfo.FileName = "tar-11~1.exe";
+			myCommand.StartInfo.FileName = Settings.tar;
 			myCommand.StartInfo.Arguments = "-t" + tgz + "f " + archive;
 			myCommand.StartInfo.UseShellExecute = false;
 			myCommand.StartInfo.CreateNoWindow = true;
 			myCommand.StartInfo.RedirectStandardOutput = true;
 			myCommand.Start();
-			File.WriteAllText("TEMP/cstemp01.txt", myCommand.StandardOutput.ReadToEnd());
+			File.WriteAllText(Settings.tempFile1, myCommand.StandardOutput.ReadToEnd());
 			myCommand.WaitForExit();
-			StreamReader myFile = File.OpenText("TEMP/cstemp01.txt");
+			StreamReader myFile = File.OpenText(Settings.tempFile1);
 			string stringArchive = myFile.ReadToEnd();
 			
 			try
 			{
 				myFile.Close();
-				File.Delete("TEMP/cstemp01.txt");
+				File.Delete(Settings.tempFile1);
 			}
 			catch {}
 
@@ -780,16 +780,16 @@ namespace CiteSeeker
 		private void UntarPdfPs (string archive, string file)
 		{
 			string currentDir = Directory.GetCurrentDirectory();
-			Directory.SetCurrentDirectory("DOWNS/");
+			Directory.SetCurrentDirectory(Settings.downsDirectory);
 			Process myCommand = null;
 			try
 			{
-				archive = archive.Substring("DOWNS/".Length);
+				archive = archive.Substring(Settings.downsDirectory.Length);
 				string tgz = "";
 				if(archive.EndsWith(".tgz"))
 					tgz = "z";
 				myCommand = new Process();
-				myCommand.StartInfo.FileName = "../tar-11~1.exe";
+				myCommand.StartInfo.FileName = "../" + Settings.tar;
 				myCommand.StartInfo.Arguments = "-xp" + tgz + "f " + archive + ' ' + file;
 				myCommand.StartInfo.UseShellExecute = false;
 				myCommand.StartInfo.CreateNoWindow = true;
@@ -808,9 +808,9 @@ namespace CiteSeeker
 		{
 			Settings.form.statusBarPanel1.Text = "Unpacking...";
 			Statistics.archivesChecked++;
-			string archive = "DOWNS/cstemp01.tar";
+			string archive = Settings.tarFile;
 			if(URL.ToLower().EndsWith(".tgz") || URL.ToLower().EndsWith(".taz") || URL.ToLower().EndsWith(".tar.gz"))
-				archive = "DOWNS/cstemp01.tgz";
+				archive = Settings.tgzFile;
 			WriteContentToFile(archive);
 			content = null;
 			string[] nameArchive = FindTarFileNames(archive);
@@ -849,13 +849,13 @@ namespace CiteSeeker
 				try
 				{
 					if(nameArchive[i].EndsWith(".pdf"))
-						SearchPdf("DOWNS/" + member);
+						SearchPdf(Settings.downsDirectory + member);
 					else if(nameArchive[i].EndsWith(".ps"))
-						SearchPs("DOWNS/" + member, null);
+						SearchPs(Settings.downsDirectory + member, null);
 					else
 					{
 						URL = origURL;
-						SearchForReferences("DOWNS/" + member, null);
+						SearchForReferences(Settings.downsDirectory + member, null);
 					}
 				}
 				catch(OutOfMemoryException oMEx)
@@ -874,7 +874,7 @@ namespace CiteSeeker
 				try
 				{
 					if(slashIndex != -1)
-						Directory.Delete("DOWNS" + '/' + member.Substring(0,slashIndex),true);
+						Directory.Delete(Settings.downsDirectory + member.Substring(0,slashIndex),true);
 				}
 				catch {}
 			}
@@ -885,7 +885,7 @@ namespace CiteSeeker
 		private void GunzipPdf(string archive)
 		{
 			Process myCommand = new Process();
-			myCommand.StartInfo.FileName = "gzip.exe";
+			myCommand.StartInfo.FileName = Settings.gzip;
 			myCommand.StartInfo.Arguments = "-dfN " + archive;
 			myCommand.StartInfo.UseShellExecute = false;
 			myCommand.StartInfo.CreateNoWindow = true;
@@ -898,7 +898,7 @@ namespace CiteSeeker
 		private string GunzipPs(string archive)
 		{
 			Process myCommand = new Process();
-			myCommand.StartInfo.FileName = "gzip.exe";
+			myCommand.StartInfo.FileName = Settings.gzip;
 			myCommand.StartInfo.Arguments = "-cd " + archive;
 			myCommand.StartInfo.UseShellExecute = false;
 			myCommand.StartInfo.CreateNoWindow = true;
@@ -924,7 +924,7 @@ namespace CiteSeeker
 			if(!IsPermittedFormat(fileName) || !IsLocalEntryName(fileName))
 				return;
 			string output = null;
-			string archive = "DOWNS/cstemp01.gz";
+			string archive = Settings.gzFile;
 			WriteContentToFile(archive);
 			content = null;
 
@@ -941,7 +941,7 @@ namespace CiteSeeker
 
 			IOoperation.WriteLine("\t" + URL);
 			if(fileName.EndsWith(".pdf"))
-				SearchPdf("DOWNS/" + fileName);
+				SearchPdf(Settings.downsDirectory + fileName);
 			else if(fileName.EndsWith(".ps"))
 				SearchPs(null, output);
 			else
@@ -987,7 +987,7 @@ namespace CiteSeeker
 
 			DateTime startTime = DateTime.Now;
 			Process myCommand = new Process();
-			myCommand.StartInfo.FileName = "pstotxt3.exe";
+			myCommand.StartInfo.FileName = Settings.pstotext;
 			myCommand.StartInfo.UseShellExecute = false;
 			myCommand.StartInfo.CreateNoWindow = true;
 			myCommand.StartInfo.RedirectStandardInput = true;
@@ -1059,14 +1059,14 @@ namespace CiteSeeker
 			Settings.form.statusBarPanel1.Text = "Extracting text...";
 			if(file == null)
 			{
-				file = "DOWNS/" + URL.Substring(URL.LastIndexOf('/') + 1);
+				file = Settings.downsDirectory + URL.Substring(URL.LastIndexOf('/') + 1);
 				WriteContentToFile(file);
 			}
 
 			DateTime startTime = DateTime.Now;
 
 			Process myCommand = new Process();
-			myCommand.StartInfo.FileName = "pdftotext.exe";
+			myCommand.StartInfo.FileName = Settings.pdftotext;
 			myCommand.StartInfo.Arguments = file + " -";
 			myCommand.StartInfo.UseShellExecute = false;
 			myCommand.StartInfo.CreateNoWindow = true;

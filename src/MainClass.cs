@@ -36,8 +36,8 @@ namespace CiteSeeker
                 // A cleared running flag means the search is being suspended. Only then are the
                 // queue and the completed table saved, and this must happen before they are
                 // cleared below.
-                IOoperation.Serialize(Server.pendingServersQueue, @"DATA/pendingServersQueue.dat");
-                IOoperation.Serialize(Server.completedServersTable, @"DATA/completedServersTable.dat");
+                IOoperation.Serialize(Server.pendingServersQueue, Settings.pendingServersQueueFile);
+                IOoperation.Serialize(Server.completedServersTable, Settings.completedServersTableFile);
             }
 			
 			// clear the memory
@@ -86,7 +86,7 @@ namespace CiteSeeker
 		private static void InitializeKeywords()
 		{
 			int i;
-			string[] paragraphs = IOoperation.GetStrings(@"INPUTS/searchstrings.txt", false);
+			string[] paragraphs = IOoperation.GetStrings(Settings.searchStringsFile, false);
 			Settings.keywords = new ArrayList();
 			ArrayList authors = new ArrayList();
 			ArrayList searchStrings = new ArrayList();
@@ -169,10 +169,10 @@ namespace CiteSeeker
 			try
 			{
 				// A missing file is not an error; the search just runs without a domain limit.
-				if (File.Exists(@"INPUTS/staywithindomains.txt"))
+				if (File.Exists(Settings.stayWithinDomainsFile))
 				{
 					Settings.form.statusBarPanel1.Text = "Getting stay-within domains...";
-					Settings.stayWithinDomains = IOoperation.GetStrings(@"INPUTS/staywithindomains.txt", true);
+					Settings.stayWithinDomains = IOoperation.GetStrings(Settings.stayWithinDomainsFile, true);
 				}
 			}
 			catch (OutOfMemoryException exc)
@@ -216,10 +216,10 @@ namespace CiteSeeker
 				try
 				{
 					// read the forbidden domains
-					if (File.Exists(@"INPUTS/forbiddendomains.txt"))
+					if (File.Exists(Settings.forbiddenDomainsFile))
 					{
 						Settings.form.statusBarPanel1.Text = "Getting forbidden domains...";
-						Settings.forbiddenDomains = IOoperation.GetStrings(@"INPUTS/forbiddendomains.txt", true);
+						Settings.forbiddenDomains = IOoperation.GetStrings(Settings.forbiddenDomainsFile, true);
 					}
 				}
 				catch (OutOfMemoryException exc)
@@ -288,7 +288,7 @@ namespace CiteSeeker
 			// open a stream to read the start points from the file
 			try
 			{
-				string[] mainServers = IOoperation.GetStrings(@"INPUTS/startpoints.txt", true);
+				string[] mainServers = IOoperation.GetStrings(Settings.startPointsFile, true);
 				// set the servers as start points of the search (main servers)
 				IOoperation.SetStartPoints(mainServers);
 				// invoke Google if it has been enabled
@@ -507,7 +507,7 @@ namespace CiteSeeker
 				IOoperation.CountTime(Statistics.executionStartTime, executionEndTime, "Execution time:\t");
 				IOoperation.CountDocs(null);
 				// write ending statistics
-				Settings.summaryLog = File.AppendText(@"LOGS/summary.log");
+				Settings.summaryLog = File.AppendText(Settings.summaryLogFile);
 				Settings.summaryLog.WriteLine("The search has been " + (Settings.isRunning ? "finished." : "suspended."));
 				Statistics.CountTime(Statistics.executionStartTime, executionEndTime, "Execution time:\t", Settings.summaryLog);
 				Statistics.CountDocs(null, Settings.summaryLog, true);

@@ -67,7 +67,7 @@ namespace CiteSeeker
 			}
 		
 			// open up a file
-			StreamWriter sw = File.CreateText ("TEMP/cstemp02.txt");
+			StreamWriter sw = File.CreateText (Settings.tempFile2);
 		
 			// write to this file
 			sw.WriteLine (minSimilarityStr);
@@ -77,8 +77,8 @@ namespace CiteSeeker
 		
 			// now start processing
 			Process fastProcess = new Process();
-			fastProcess.StartInfo.FileName = "fstrcmp.exe";
-			fastProcess.StartInfo.Arguments = @"TEMP/cstemp02.txt TEMP/cstemp01.txt";
+			fastProcess.StartInfo.FileName = Settings.fstrcmp;
+			fastProcess.StartInfo.Arguments = Settings.tempFile2 + " " + Settings.tempFile1;
 			fastProcess.StartInfo.UseShellExecute = false;
 			fastProcess.StartInfo.CreateNoWindow = true;
 			
@@ -86,14 +86,14 @@ namespace CiteSeeker
 			fastProcess.WaitForExit ();
 
 			// open the file with a reader; a perfect match (similarity = 100%) leaves no file
-			TextReader sr = File.Exists ("TEMP/cstemp01.txt") ? (TextReader) File.OpenText ("TEMP/cstemp01.txt") : new StringReader ("OK.\n1\n" + searchString);
+			TextReader sr = File.Exists (Settings.tempFile1) ? (TextReader) File.OpenText (Settings.tempFile1) : new StringReader ("OK.\n1\n" + searchString);
 			// read into output
 			output = sr.ReadToEnd ();
 			try
 			{
 				sr.Close ();
-				File.Delete ("TEMP/cstemp01.txt");
-				File.Delete ("TEMP/cstemp02.txt");
+				File.Delete (Settings.tempFile1);
+				File.Delete (Settings.tempFile2);
 			}
 			catch	// usually catches an exception when file deletion fails because the process has already deleted the file or has not created it at all (happens when similarity = 100% between searchString & contentString)
 			{}	// do nothing since no error message is necessary
