@@ -107,9 +107,9 @@ namespace CiteSeeker
 		#endregion Static Members
 
 
-		public void AddDocument(string Uri)
+		public void AddDocument(string URL)
 		{
-			if(!Document.IsSafeURL(Uri))
+			if(!Document.IsSafeURL(URL))
 			{	
 				return;
 			}
@@ -117,14 +117,14 @@ namespace CiteSeeker
 			// This count drives PopMostReferencedServer.
 			references++;
 
-			if(!completedDocsTable.ContainsKey(Uri) && !pendingDocsTable.ContainsKey(Uri))
+			if(!completedDocsTable.ContainsKey(URL) && !pendingDocsTable.ContainsKey(URL))
 			{
-				pendingDocsQueue.Enqueue(Uri);
-				IOoperation.WriteLine("Added to server: " + Uri);
+				pendingDocsQueue.Enqueue(URL);
+				IOoperation.WriteLine("Added to server: " + URL);
 
 				// The table mirrors the queue for constant-time duplicate checks. The values are
 				// unused.
-				pendingDocsTable.Add(Uri, null);
+				pendingDocsTable.Add(URL, null);
 			}
 		}
 
