@@ -564,17 +564,8 @@ namespace CiteSeeker
 			myCommand.StartInfo.CreateNoWindow = true;
 			myCommand.StartInfo.RedirectStandardOutput = true;
 			myCommand.Start();
-			File.WriteAllText(Settings.tempFile1, myCommand.StandardOutput.ReadToEnd());
+			string stringArchive = myCommand.StandardOutput.ReadToEnd();
 			myCommand.WaitForExit();
-			StreamReader myFile = File.OpenText(Settings.tempFile1);
-			string stringArchive = myFile.ReadToEnd();
-			
-			try
-			{
-				myFile.Close();
-				File.Delete(Settings.tempFile1);
-			}
-			catch {}
 
 			string stringNames = "";
 			int start;
@@ -621,17 +612,8 @@ namespace CiteSeeker
 			myCommand.StartInfo.CreateNoWindow = true;
 			myCommand.StartInfo.RedirectStandardOutput = true;
 			myCommand.Start();
-			File.WriteAllText(Settings.tempFile1, myCommand.StandardOutput.ReadToEnd());
+			string output = myCommand.StandardOutput.ReadToEnd();
 			myCommand.WaitForExit();
-			StreamReader myFile = File.OpenText(Settings.tempFile1);
-			string output = myFile.ReadToEnd();
-			
-			try
-			{
-				myFile.Close();
-				File.Delete(Settings.tempFile1);
-			}
-			catch {}
 
 			output = output.Remove(0,output.IndexOf("<to console>")+"<to console>".Length+4);
 			output = output.Remove(output.Length-2,2);
@@ -761,17 +743,8 @@ namespace CiteSeeker
 			myCommand.StartInfo.CreateNoWindow = true;
 			myCommand.StartInfo.RedirectStandardOutput = true;
 			myCommand.Start();
-			File.WriteAllText(Settings.tempFile1, myCommand.StandardOutput.ReadToEnd());
+			string stringArchive = myCommand.StandardOutput.ReadToEnd();
 			myCommand.WaitForExit();
-			StreamReader myFile = File.OpenText(Settings.tempFile1);
-			string stringArchive = myFile.ReadToEnd();
-			
-			try
-			{
-				myFile.Close();
-				File.Delete(Settings.tempFile1);
-			}
-			catch {}
 
 			string[] names = stringArchive.Split(null);
 			return names;
